@@ -1,0 +1,10 @@
+using System;
+using UnityEngine;
+
+public class BookRate
+{
+    public string bookUuid;
+    public string text;
+    public int stars;
+    public DateTime createdAt;
+}
