@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -166,7 +167,16 @@ public class BookSelectUi : MonoBehaviour
 
     public void ContinueBook()
     {
+        BookSave bookSave = GameManager.instance.bookSaves.Where(item => item.bookUuid == book.uuid).MaxBy(item => item.createdAt);
+        if (bookSave != null)
+        {
+            GameManager.instance.ContinueBook(bookSave);
+        }
+    }
 
+    public void SetImage(Texture2D texture)
+    {
+        image.sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
     }
 
     public void Download()

@@ -208,7 +208,7 @@ public class FileOperations
             Debug.Log("Invalid book id:" + bookId);
             return;
         }
-        new HTTPRequest(new Uri("http://fantasy.storyserver.example/" + bookId + ".zip"),
+        new HTTPRequest(new Uri(serverUrl + bookId + ".zip"),
 (request, response) =>
 {
     Debug.Log("Finished!");
