@@ -145,7 +145,7 @@ public class Tests : IDisposable
     {
         Play(true, true);
         Click(Card + "actionButton");
-        Assert.Equal(("The Clockwork Fox", "Page 1"), (Text("bookPanelGo/bookTitleText"), Text("bookPanelGo/bookPageText")));
+        Assert.Equal(("The Clockwork Fox", "Page 1", "RATE"), (Text("bookPanelGo/bookTitleText"), Text("bookPanelGo/bookPageText"), Text("bookPanelGo/rateButtonText")));
         Assert.True(Assert.Single(Game.bookSaves).isAutoSave);
         Game.bookSaves.Add(new BookSave { bookUuid = Fox, pageNr = 3, createdAt = DateTime.Now });
         Game.SaveGame();
