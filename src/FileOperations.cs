@@ -211,6 +211,11 @@ public class FileOperations
         new HTTPRequest(new Uri(serverUrl + bookId + ".zip"),
 (request, response) =>
 {
+    if (request.State != HTTPRequestStates.Finished)
+    {
+        GameManager.instance.ShowConnectionError(request);
+        return;
+    }
     Debug.Log("Finished!");
 
     Debug.Log("Request Finished! Text received: " + response.DataAsText);

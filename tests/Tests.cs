@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// Scenes built by the player; the server stand-in on a free port over a temp copy of its data.
 public class Tests : IDisposable
 {
     static readonly StringWriter log = new StringWriter();
@@ -82,6 +81,10 @@ public class Tests : IDisposable
         Until(() => File.Exists(fileOperations.GetBookZipPath(Fox)));
         Assert.Equal(File.ReadAllBytes($"{temp}/{Fox}.zip"), File.ReadAllBytes(fileOperations.GetBookZipPath(Fox)));
         Assert.Contains("Invalid book id:../x", log.ToString());
+        Play();
+        server.Close();
+        fileOperations.DownloadBookZip(Fox);
+        Until(() => Active("connectionErrorPopupGo"));
     }
 
     [Fact]
