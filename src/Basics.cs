@@ -7,10 +7,6 @@ public class Basics : MonoBehaviour
     public Transform cubeA;
     public Transform cubeB;
 
-    public Basics()
-    {
-    }
-
     private void Start()
     {
         // Safe mode on, errors only, before any tween is made.

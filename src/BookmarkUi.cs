@@ -9,10 +9,6 @@ public class BookmarkUi : MonoBehaviour
     public Text createdAtText;
     public Text pageNrText;
 
-    public BookmarkUi()
-    {
-    }
-
 
     public void Init(BookSave _bookSave)
     {
