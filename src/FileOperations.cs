@@ -193,7 +193,7 @@ public class FileOperations
 
         booksRequest.OnProgress += (req, downloaded, length) =>
         {
-            GameManager.instance.downloadingAvailableBooksProgressBarImage.fillAmount = (float)downloaded / (float)length;
+            GameManager.instance.downloadingAvailableBooksProgressBarImage.fillAmount = (float)downloaded / length;
         };
 
         booksRequest.DisableCache = true;
